@@ -3,11 +3,12 @@ using System.Net.Http.Headers;
 using System.Net.Mime;
 using System.Text;
 using System.Text.RegularExpressions;
-using QuaraNo.Common.Convert;
 using Newtonsoft.Json;
 using Microsoft.Extensions.Logging;
 
 namespace QuaraNo.Common.WebClient;
+
+using HttpMethod = System.Net.Http.HttpMethod;
 
 public class WebClientHelper : WebClientHelperBase
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using QuaraNo.Common.Collections;
 using QuaraNo.Common.Extensions.Exceptions;
 
 namespace System;

@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 
 using QuaraNo.Common;
+using HttpMethod = System.Net.Http.HttpMethod;
 
 namespace System;
 

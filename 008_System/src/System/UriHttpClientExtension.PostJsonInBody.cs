@@ -3,6 +3,7 @@ using System.Text;
 using Newtonsoft.Json;
 
 using QuaraNo.Common;
+using HttpMethod = System.Net.Http.HttpMethod;
 
 namespace System;
 

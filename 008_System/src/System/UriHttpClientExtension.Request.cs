@@ -1,4 +1,5 @@
 using QuaraNo.Common;
+using HttpMethod = System.Net.Http.HttpMethod;
 
 namespace System;
 

@@ -16,7 +16,7 @@ public static class EnumExtensions
         foreach (var value in Enum.GetValues(enumType))
         {
             // Add throws if two names convert to the same key, such as aliases sharing a value.
-            result.Add(value.To<M>(), value.ToString()!);
+            result.Add(ConvertValue.To<M>(value), value.ToString()!);
         }
         return result;
     }

@@ -63,7 +63,7 @@ public static class UriResolveExtensions
     public static async Task<Uri> ResolveUrlAsync(this Uri uri, HttpMethod method)
     {
         var client = _clientWithAutoRedirect.Value;
-        var res = await client.SendAsync(uri.HttpRequestForGet());
+        var res = await client.SendAsync(UriHttpClientExtension.HttpRequestForGet(uri));
         res.EnsureSuccessStatusCode();
         // After redirects this is the last URI requested, i.e. the final location; failures throw
         // before reaching here.

@@ -73,7 +73,7 @@ namespace QuaraNo.Services.Cups.PrintService.Workers
                 Logger?.LogWarning("Ghostscript not available, skipping validation");
             }
 
-            var printResult = PrinterService.PrintPDF(cups, item.Settings, file);
+            (bool result, string? description, string? jobId) printResult = PrinterService.PrintPDF(cups, item.Settings, file);
 
             if (string.IsNullOrEmpty(item.ResultCallback) == false)
             {

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using QuaraNo.Common;
 using QuaraNo.Common.MessageBroker;
-using QuaraNo.Common.Uri;
 using QuaraNo.Common.WebClient;
 using QuaraNo.Services.Cups.PrintService.Common;
 using QuaraNo.Services.SseConnection.Common;
@@ -103,7 +102,7 @@ namespace QuaraNo.Services.Cups.PrintService.Workers
                     null,
                     OnStateChange,
                     OnReceivedMessage,
-                    tryReconnect: true);
+                    reconnectOnClose: true);
             }
             catch (Exception ex)
             {
@@ -123,7 +122,7 @@ namespace QuaraNo.Services.Cups.PrintService.Workers
 
             switch(eventType)
             {
-                case WebClientHelper.SseEventTypes.message:
+                case WebClientHelper.SseEventTypes.Data:
                     if (message.StartsWith("{"))
                     {
                         Interlocked.Exchange(ref _lastMessageTicks, DateTime.UtcNow.Ticks);
@@ -138,11 +137,11 @@ namespace QuaraNo.Services.Cups.PrintService.Workers
             Logger?.LogInformation($"state changed={state}");
             switch (state)
             {
-                case WebClientHelper.SseStateChange.connected:
+                case WebClientHelper.SseStateChange.Connected:
                     Interlocked.Exchange(ref _connected, 1);
                     Interlocked.Exchange(ref _lastMessageTicks, DateTime.UtcNow.Ticks);
                     break;
-                case WebClientHelper.SseStateChange.exception:
+                case WebClientHelper.SseStateChange.Error:
                     if (obj is Exception ex)
                     {
                         Logger?.LogError(ex.Message, ex);

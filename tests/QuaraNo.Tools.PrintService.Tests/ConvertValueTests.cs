@@ -1,0 +1,39 @@
+using System.Globalization;
+using QuaraNo.Common;
+using Xunit;
+
+namespace QuaraNo.Tools.PrintService.Tests;
+
+public class ConvertValueTests
+{
+    [Theory]
+    [InlineData("yes", true)]
+    [InlineData("off", false)]
+    public void YesNoWordsGiveTheirBoolean(string word, bool expected)
+    {
+        Assert.Equal(expected, ConvertValue.To<bool>(word));
+    }
+
+    [Fact]
+    public void AnUnknownWordGivesFalse()
+    {
+        Assert.False(ConvertValue.To<bool>("perhaps"));
+    }
+
+    [Fact]
+    public void DateTextParsesByCulture()
+    {
+        Assert.Equal(new DateTime(2024, 3, 1), ConvertValue.To<DateTime>("01.03.2024", new CultureInfo("de-DE")));
+        Assert.Null(ConvertValue.To<DateTime?>("no date", CultureInfo.InvariantCulture));
+        Assert.Equal(new DateTime(1, 1, 1), ConvertValue.To<DateTime>("no date", CultureInfo.InvariantCulture));
+    }
+
+    private enum Color { Red = 1, Green = 2 }
+
+    [Fact]
+    public void AnUndeclaredEnumValueThrows()
+    {
+        var ex = Assert.Throws<ConvertValue.RequestedEnumValueNotDeclaredException>(() => ConvertValue.To<Color>("Blue"));
+        Assert.Contains("Blue", ex.Message);
+    }
+}

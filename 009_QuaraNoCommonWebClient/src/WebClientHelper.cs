@@ -435,7 +435,8 @@ public class WebClientHelper : WebClientHelperBase
                     var match = SseEventTypeMatch.Match(line);
                     if (match.Success)
                     {
-                        // Field names that do not convert to SseEventTypes come back null and the
+                        // The field name maps to its SseEventTypes member in any letter case
+                        // ("data" gives Data); a name that is no member comes back null and the
                         // line is skipped.
                         var type = ConvertValue.To<SseEventTypes?>(match.Groups[1].ToString());
                         if (type != null)

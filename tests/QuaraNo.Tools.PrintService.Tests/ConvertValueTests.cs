@@ -36,4 +36,29 @@ public class ConvertValueTests
         var ex = Assert.Throws<ConvertValue.RequestedEnumValueNotDeclaredException>(() => ConvertValue.To<Color>("Blue"));
         Assert.Contains("Blue", ex.Message);
     }
+
+    private enum State
+    {
+        Idle = 3,
+        [EnumAlternativeNames(new[] { "busy", "working" })]
+        Printing = 4,
+        [EnumDefaultValue]
+        Other = 9
+    }
+
+    [Fact]
+    public void EnumsParseByNameNumberAndAlternativeName()
+    {
+        Assert.Equal(State.Idle, ConvertValue.To<State>("IDLE"));
+        Assert.Equal(State.Idle, ConvertValue.To<State?>("idle"));
+        Assert.Equal(State.Idle, ConvertValue.To<State?>("3"));
+        Assert.Equal(State.Printing, ConvertValue.To<State>("working"));
+    }
+
+    [Fact]
+    public void AnUnmatchedEnumValueGivesTheDefaultMemberOrNullWhenNullable()
+    {
+        Assert.Equal(State.Other, ConvertValue.To<State>("jammed"));
+        Assert.Null(ConvertValue.To<State?>("jammed"));
+    }
 }

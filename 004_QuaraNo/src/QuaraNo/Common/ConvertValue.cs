@@ -161,9 +161,9 @@ namespace QuaraNo.Common
                 return value;
             }
 
-            // Only a non-nullable enum type takes this path; a nullable enum reaches
-            // ParseByTypecode, whose normalized type code is the enum's underlying integer code.
-            if (type.IsEnum)
+            // Enum and nullable enum types both take this path; isNullable makes an unmatched
+            // value give null for a nullable enum.
+            if (type.IsEnum())
             {
                 return ParseAsEnum(type, isNullable, value);
             }
@@ -467,6 +467,13 @@ namespace QuaraNo.Common
             // Text comparison uses ToString of the value, so a boxed enum value matches by its
             // member name.
             var tmpString = (value ?? string.Empty).ToString();
+            // Numeric text, such as the "3" that lpoptions reports for printer-state, is matched
+            // by number like an integer.
+            if (valueType == TypeCode.String && int.TryParse(tmpString, out var number))
+            {
+                value = number;
+                valueType = TypeCode.Int32;
+            }
             object defaultValue = null;
 
             foreach (var field in enumtype.GetTypeInfo().GetFields())

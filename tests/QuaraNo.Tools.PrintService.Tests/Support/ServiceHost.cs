@@ -22,7 +22,8 @@ public sealed class ServiceHost : IDisposable
             .ConfigureAppConfiguration(c => c.AddInMemoryCollection(new Dictionary<string, string?>
             {
                 ["sse:url"] = cms.Url + "/sse",
-                ["sse:client_id"] = "test-client"
+                ["sse:client_id"] = "test-client",
+                ["Serilog:WriteTo:0:Name"] = "Console"
             }))
             .Build();
         Host.Start();

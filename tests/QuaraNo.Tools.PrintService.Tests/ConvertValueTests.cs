@@ -61,4 +61,23 @@ public class ConvertValueTests
         Assert.Equal(State.Other, ConvertValue.To<State>("jammed"));
         Assert.Null(ConvertValue.To<State?>("jammed"));
     }
+
+    [Fact]
+    public void NumbersFollowTheCultureAndUnreadableTextGivesTheDefault()
+    {
+        Assert.Equal(1.5m, ConvertValue.To<decimal>("1,5", new CultureInfo("de-DE")));
+        Assert.Equal(1500m, ConvertValue.To<decimal>("1,500", CultureInfo.InvariantCulture));
+        Assert.Equal(1, ConvertValue.To<int>("true", CultureInfo.InvariantCulture));
+        Assert.Equal(0, ConvertValue.To<int>("abc", CultureInfo.InvariantCulture));
+        Assert.Null(ConvertValue.To<int?>(null));
+    }
+
+    [Fact]
+    public void GuidsComeFromTextOrBytes()
+    {
+        var guid = Guid.NewGuid();
+        Assert.Equal(guid, ConvertValue.To<Guid>(guid.ToString()));
+        Assert.Equal(guid, ConvertValue.To<Guid?>(guid.ToByteArray()));
+        Assert.Null(ConvertValue.To<Guid?>("no guid"));
+    }
 }

@@ -1,0 +1,88 @@
+using Microsoft.Extensions.Logging.Abstractions;
+using QuaraNo.Common;
+using QuaraNo.Common.WebClient;
+using QuaraNo.Services.Cups.PrintService.Common;
+using QuaraNo.Tools.PrintService.Tests.Support;
+using Xunit;
+
+namespace QuaraNo.Tools.PrintService.Tests;
+
+/// <summary>
+/// The HTTP helpers of 008 and 009 against the CMS stand-in.
+/// </summary>
+public class HttpHelperTests : IDisposable
+{
+    private readonly CmsStandIn cms = new();
+
+    public void Dispose() => cms.Dispose();
+
+    private Uri At(string path) => new(cms.Url + path);
+
+    [Fact]
+    public void UriExtensionsPostJsonFetchAndDownload()
+    {
+        Assert.True(At("/reply/a").PostJson<ResponseModel>(new PrintJob { JobId = "j1" }).Succes);
+
+        Assert.Equal("{\"JobId\":\"j1\",\"State\":null}", At("/reply/a").Fetch());
+        Assert.Equal("j1", At("/reply/a").Fetch<PrintJob>().JobId);
+        Assert.Throws<FetchFailedException>(() => At("/missing").Fetch(true));
+        Assert.Equal("", At("/missing").Fetch());
+
+        File.WriteAllText(Path.Combine(cms.Files, "doc.pdf"), "%PDF-1.4 body");
+        var file = At("/doc.pdf").DownloadFile();
+        Assert.Equal("%PDF-1.4 body", File.ReadAllText(file.FullName));
+        file.Delete();
+        Assert.Throws<DownloadFileFailedException>(() => At("/none.pdf").DownloadFile());
+    }
+
+    [Fact]
+    public void UrlsGetQueryParametersAndResolveToWhereTheyAreServed()
+    {
+        var uri = new Uri("http://127.0.0.1:80/print?a=1&b=2").AppendQueryParameters(new() { ["a"] = "9", ["c"] = "x y" });
+        Assert.Equal("http://127.0.0.1/print?a=9&b=2&c=x+y", uri.ToString());
+
+        File.WriteAllText(Path.Combine(cms.Files, "doc.pdf"), "%PDF");
+        Assert.Equal(At("/doc.pdf"), At("/doc.pdf").ResolveUrl(QuaraNo.Common.HttpMethod.Get));
+        Assert.ThrowsAny<HttpRequestException>(() => At("/none.pdf").ResolveUrl(QuaraNo.Common.HttpMethod.Get));
+    }
+
+    [Fact]
+    public void EventSourceHandlerReceivesAMessage()
+    {
+        var received = new TaskCompletionSource<string>();
+        var events = new EventSourceHandler(cms.Url + "/sse?client_id=handler");
+        events.Message += (_, e) => received.TrySetResult(e.Data);
+        events.Connect();
+        cms.WaitFor("sse connected: handler");
+
+        cms.Send("{\"Ping\":1}");
+
+        Assert.True(received.Task.Wait(10000));
+        Assert.Equal("{\"Ping\":1}", received.Task.Result.Trim());
+        events.Shutdown();
+        Assert.Equal(EventSourceHandler.EventSourceState.Closed, events.ReadyState);
+    }
+
+    [Fact]
+    public void WebClientHelperGetsPostsJsonAndReadsAnEventStream()
+    {
+        var client = new WebClientHelper(NullLogger.Instance, new Uri(cms.Url));
+        Assert.True(client.PostJson<ResponseModel>("/reply/b", new PrintJob { JobId = "j2" }).Result!.Succes);
+        Assert.Equal("j2", client.Get<PrintJob>("reply/b").Result!.JobId);
+        Assert.ThrowsAny<Exception>(() => client.Get("/missing").Result);
+
+        var received = new TaskCompletionSource<(WebClientHelper.SseEventTypes, string)>();
+        var states = new List<WebClientHelper.SseStateChange>();
+        using var stop = new CancellationTokenSource();
+        var stream = client.GetEventStream("/sse?client_id=helper", stop.Token, null,
+            (state, _) => states.Add(state), (type, text) => received.TrySetResult((type, text)), reconnectOnClose: false);
+        cms.Send("{\"Ping\":2}");
+
+        Assert.True(received.Task.Wait(10000));
+        Assert.Equal((WebClientHelper.SseEventTypes.Data, "{\"Ping\":2}"), received.Task.Result);
+        stop.Cancel();
+        Assert.True(stream.Wait(10000));
+        Assert.Equal(WebClientHelper.SseStateChange.Connected, states[1]);
+        Assert.Equal(WebClientHelper.SseStateChange.Disconnected, states[^1]);
+    }
+}

@@ -53,7 +53,7 @@ public class TextHelperTests
         Assert.Equal("<job name=\"a&amp;b\" raw=\"<x>\" flag>1 &lt; 2</job>", SimpleXmlTagGenerator.Create("job",
             new Dictionary<string, object> { ["name"] = "a&b", ["raw"] = new LiteralValue { Value = "<x>" }, ["flag"] = null! }, "1 < 2"));
         Assert.Equal("<empty/>", SimpleXmlTagGenerator.Create("empty", (string)null!));
-        Assert.Equal("<p><b>x</b></p>", new StringBuilder().AppendXmlOpen("p", new()).AppendXml("b", new()).ToString().Replace("<b/>", "<b>x</b>") + "</p>");
+        Assert.Equal("<p id=\"1\"><b/></p>", new StringBuilder().AppendXmlOpen("p", new() { ["id"] = "1" }).AppendXml("b", new()).AppendXmlClose("p").ToString());
     }
 
     [Fact]

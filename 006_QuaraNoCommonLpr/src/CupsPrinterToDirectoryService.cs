@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using QuaraNo.Common.IO;
@@ -37,10 +38,12 @@ namespace QuaraNo.Common.Lpr
 
             Logger?.LogInformation($"File saved as {filename}");
             Logger?.LogInformation($"Selected printer: {printer.Printer}");
-            // Options must be set, or this throws after the file is already copied.
-            foreach(var s in settings.Options!)
+            if (!settings.Options.IsEmpty())
             {
-                Logger?.LogInformation($"{s.Key}: {s.Value}");
+                foreach(var s in settings.Options!)
+                {
+                    Logger?.LogInformation($"{s.Key}: {s.Value}");
+                }
             }
             
 

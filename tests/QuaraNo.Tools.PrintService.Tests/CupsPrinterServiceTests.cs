@@ -62,6 +62,29 @@ public class CupsPrinterServiceTests
     }
 
     [Fact]
+    public void PrintToFolderCopiesAJobWithoutOptions()
+    {
+        var pdf = new FileInfo(Path.GetTempFileName());
+        var workDir = Directory.CreateTempSubdirectory().FullName;
+        var cwd = Environment.CurrentDirectory;
+        Directory.CreateDirectory(Path.Combine(workDir, "printfiles"));
+        try
+        {
+            Environment.CurrentDirectory = workDir;
+            var toFolder = new CupsPrinterToDirectoryService(NullLogger<CupsPrinterService>.Instance);
+            var (success, _, _) = toFolder.PrintPDF(new CupsPrinterSettingsOptions { Printer = "test" }, new CupsPrinterSettings { JobName = "f2" }, pdf);
+            Assert.True(success);
+            Assert.Single(Directory.GetFiles(Path.Combine(workDir, "printfiles"), "f2-*.pdf"));
+        }
+        finally
+        {
+            Environment.CurrentDirectory = cwd;
+            Directory.Delete(workDir, true);
+            pdf.Delete();
+        }
+    }
+
+    [Fact]
     public void LpFailingThrowsLprPrintExceptionWithItsMessage()
     {
         var pdf = new FileInfo(Path.GetTempFileName());

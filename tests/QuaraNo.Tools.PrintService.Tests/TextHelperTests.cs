@@ -65,6 +65,7 @@ public class TextHelperTests
         Assert.Equal(new DateTime(2027, 1, 3), date.LastDayOfWeek(DayOfWeek.Monday));
         Assert.Equal(new DateTime(2026, 12, 28), new DateTimeFormatInfo { CalendarWeekRule = CalendarWeekRule.FirstFourDayWeek, FirstDayOfWeek = DayOfWeek.Monday }.WeekToDatetime(2026, 53));
         Assert.Equal(new DateTime(2026, 12, 16), new DateTime(2026, 12, 7).AddWorkDays(7));
+        Assert.Equal(new DateTime(2026, 12, 21), new DateTime(2026, 12, 18).AddWorkDays(1));
         Assert.Equal(new DateTime(2026, 12, 1), date.FirstOfMonth());
     }
 

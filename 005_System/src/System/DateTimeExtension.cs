@@ -371,8 +371,11 @@ namespace System
         public static DateTime AddWorkDays(this DateTime datetime, int workdays)
         {
             // Assumes a weekday start and adds two days for every full five; 7 workdays from
-            // Monday adds 9 days and lands on a Wednesday. The remainder can end on a weekend.
-            return datetime.AddDays(workdays + (workdays / 5) * 2);
+            // Monday adds 9 days and lands on a Wednesday. A remainder that passes Friday skips the
+            // weekend too, so Friday plus 1 gives Monday.
+            var days = workdays + (workdays / 5) * 2;
+            if ((int)datetime.DayOfWeek + workdays % 5 > (int)DayOfWeek.Friday) days += 2;
+            return datetime.AddDays(days);
         }
 
         public static bool InBetween(this DateTime dateTime, TimeSpan start, TimeSpan end)

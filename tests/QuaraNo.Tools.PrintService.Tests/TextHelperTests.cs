@@ -22,6 +22,8 @@ public class TextHelperTests
         Assert.Equal("Lodz aero", "Łódź Ærø".UnicodeToLatin());
         Assert.Equal("a b c", "  a \t b\n\nc ".Slim());
         Assert.Null(" \t ".SlimOrNull());
+        Assert.Equal("ab", "ab  cd\tef".MaxAndFilter(3));
+        Assert.Equal("ab cd", "ab  cd\tef".MaxAndFilter(5));
         Assert.Equal("Hello World", "hELLO   wORLD".CamelCase());
         Assert.Equal("MyVar", "my_var".CamelCase(true));
         Assert.True("letter".MatchEnum(Paper.Letter));

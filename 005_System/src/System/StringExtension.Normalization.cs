@@ -225,6 +225,8 @@ public static partial class StringExtension
                 {
                     if (wasWhite && result.Length > 0)
                     {
+                        // The space and the next character are added together, so both must fit.
+                        if (length > 0 && result.Length + 2 > length) break;
                         result.Append(' ');
                         wasWhite = false;
                     }
@@ -232,9 +234,7 @@ public static partial class StringExtension
                 }
             }
 
-            // Equality suffices because the result grows by at most one character at a time,
-            // except that the space and the next character are added together, which can step past
-            // the limit by one.
+            // Equality suffices because the result never steps past the limit.
             if (length > 0 && result.Length == length) break;
         }
 

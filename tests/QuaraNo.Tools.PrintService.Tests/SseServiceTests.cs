@@ -1,6 +1,11 @@
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging.Abstractions;
 using QuaraNo.Common.MessageBroker;
+using QuaraNo.Common.WebClient;
+using QuaraNo.Services.Cups.PrintService.Workers;
+using QuaraNo.Services.SseConnection.Common;
 using QuaraNo.Tools.PrintService.Tests.Support;
 using Xunit;
 
@@ -62,5 +67,27 @@ public class SseServiceTests
 
         using var restarted = new CmsStandIn(cms.Port);
         restarted.WaitFor("sse connected: test-client");
+    }
+
+    /// <summary>A stream that ignores its cancellation, and a watchdog that asks to reconnect at once.</summary>
+    private class StuckStreamWorker : SseListenerWorker
+    {
+        public StuckStreamWorker(SseSettings settings)
+            : base(null!, settings, NullLogger<SseListenerWorker>.Instance, null!, new ClientIdentification(settings)) { }
+
+        protected override Task ListenToStream(WebClientHelper webClient, string path, CancellationToken cancellation) => Task.Delay(Timeout.Infinite);
+
+        protected override void MonitorConnectionWatchdog(CancellationToken cancellation, ManualResetEvent waitForTaskFinished) { }
+    }
+
+    [Fact]
+    public void AStreamThatDoesNotStopInTimeFailsTheWorker()
+    {
+        var settings = new SseSettings(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["sse:url"] = "http://127.0.0.1:9/sse" }).Build());
+        var worker = new StuckStreamWorker(settings);
+        worker.StartAsync(CancellationToken.None).Wait();
+
+        var failure = Assert.Throws<AggregateException>(() => worker.ExecuteTask!.Wait(TimeSpan.FromSeconds(30)));
+        Assert.IsType<SseListenerWorker.SseDidntExitCleanlyException>(failure.InnerException);
     }
 }

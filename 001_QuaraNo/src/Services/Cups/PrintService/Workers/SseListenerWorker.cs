@@ -190,10 +190,10 @@ namespace QuaraNo.Services.Cups.PrintService.Workers
 
             while (!cancellation.IsCancellationRequested)
             {
-                ManualResetEvent waitForTaskFinished = new ManualResetEvent(false);
-                ManualResetEvent waitForTaskToStart = new ManualResetEvent(false);
+                using ManualResetEvent waitForTaskFinished = new ManualResetEvent(false);
+                using ManualResetEvent waitForTaskToStart = new ManualResetEvent(false);
                 
-                var taskCancellationSource = new CancellationTokenSource();
+                using var taskCancellationSource = new CancellationTokenSource();
 
                 Task.Run(async () =>
                 {
@@ -258,7 +258,7 @@ namespace QuaraNo.Services.Cups.PrintService.Workers
             return Task.Factory.StartNew(() =>
             {
                 return RunInBackground(cancellation);
-            }, TaskCreationOptions.LongRunning);
+            }, TaskCreationOptions.LongRunning).Unwrap();
         }
     }
 }

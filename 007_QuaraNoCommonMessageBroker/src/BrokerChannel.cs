@@ -78,13 +78,16 @@ namespace QuaraNo.Common.MessageBroker
 			var others = new List<IBrokerChannelSubscriber>();
 			// The bag has no removal by item, so it is drained until the match and the others are
 			// put back. Subscribers added concurrently during the drain may be taken and re-added
-			// out of order.
-			while (Subscribers.TryTake(out var taken))
+			// out of order. Push takes the same lock, so it never misses the ones taken out.
+			lock (Subscribers)
 			{
-				if (Equals(taken, subscriber)) { brokerChannelSubscriber = taken; break; }
-				others.Add(taken);
+				while (Subscribers.TryTake(out var taken))
+				{
+					if (Equals(taken, subscriber)) { brokerChannelSubscriber = taken; break; }
+					others.Add(taken);
+				}
+				others.ForEach(Subscribers.Add);
 			}
-			others.ForEach(Subscribers.Add);
 			if (brokerChannelSubscriber != null)
 			{
 				// Wakes a subscriber blocked in a wait so it can notice it has been disconnected.
@@ -108,7 +111,10 @@ namespace QuaraNo.Common.MessageBroker
 			var msgString = JsonConvert.SerializeObject(msg);
 			if (!String.IsNullOrEmpty(msgString) && !this.Subscribers.IsEmpty)
 			{
-				this.Subscribers.ToList().ForEach(s => s.Push(msgString));
+				lock (Subscribers)
+				{
+					this.Subscribers.ToList().ForEach(s => s.Push(msgString));
+				}
 			}
 		}
 

@@ -145,6 +145,7 @@ namespace QuaraNo.Common.MessageBroker
 		protected virtual MessageBrokerEnvelop<T> Wait()
 		{
 			waitForMessage.WaitOne(WaitTimeout);	
+			waitForMessage.Reset();
 			return this.Get();		
 		}
 
@@ -157,6 +158,7 @@ namespace QuaraNo.Common.MessageBroker
 				waitForMessage.Set();
 			});
 			waitForMessage.WaitOne(WaitTimeout);
+			waitForMessage.Reset();
 
 			tokenReg.Dispose();
 			if (cancellationToken.IsCancellationRequested) return null;
@@ -164,10 +166,13 @@ namespace QuaraNo.Common.MessageBroker
 			return this.Get();		
 		}
 
+		/// <summary>
+		/// The event stays set until the waiting reader resets it, so a push that comes just
+		/// before the reader starts to wait is not missed.
+		/// </summary>
 		public virtual void CancelWait()
 		{
 			this.waitForMessage.Set();
-			this.waitForMessage.Reset();
 		}
 	}
 }

@@ -184,7 +184,9 @@ namespace QuaraNo.Common.MessageBroker
 		{
 			if (string.IsNullOrEmpty(channel)) throw new ArgumentNullException(nameof(channel));
 
-			return this.PushToChannel<object>(channel, message, null);
+			// Through Publish<object>, so the run-time type of the message picks its typed channel
+			// and envelope, as in Publish<T>.
+			return this.Publish<object>(channel, message, null);
 		}
 
 		public virtual string Publish<T>(string topic, T message, int? ttl) where T : class, new()

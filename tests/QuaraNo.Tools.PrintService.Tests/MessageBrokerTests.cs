@@ -34,10 +34,12 @@ public class MessageBrokerTests
 
         broker.Publish("orders-eu", new Order { Number = 1 });
         broker.Publish("orders-us", new Order { Number = 2 });
+        broker.Publish("orders-eu", (object)new Order { Number = 3 });
 
         Assert.Equal(1, named.Pop()!.Number);
+        Assert.Equal(3, named.Pop()!.Number);
         Assert.Null(named.Pop());
-        Assert.Equal(new[] { 1, 2 }, new[] { wildcard.Pop()!.Number, wildcard.Pop()!.Number });
+        Assert.Equal(new[] { 1, 2, 3 }, new[] { wildcard.Pop()!.Number, wildcard.Pop()!.Number, wildcard.Pop()!.Number });
         Assert.Null(other.Pop());
         Assert.Equal(new[] { "orders-eu", "invoices" }, broker.ExistingChannels("*s*").Where(c => !c.Contains('_')).OrderByDescending(c => c));
     }
@@ -81,27 +83,34 @@ public class MessageBrokerTests
     private class OrderListener : MessageBrokerListener<Order>
     {
         public readonly List<int> Updates = new();
-        public readonly ManualResetEventSlim Updated = new();
 
         public OrderListener(IMessageBroker broker) : base(broker) { }
+
+        // A constructor that takes a while after the subscription started, as a subclass's may.
+        protected override void Subscribe(IMessageBroker broker)
+        {
+            base.Subscribe(broker);
+            WaitForsubscription.WaitOne(5000);
+            Thread.Sleep(200);
+        }
 
         public override void ForceUpdate(Order messageItem)
         {
             Updates.Add(messageItem.Number);
-            Updated.Set();
         }
     }
 
     [Fact]
     public void AListenerGetsForceUpdateForAPublishedMessage()
     {
+        broker.PushRegister(new Order { Number = 4 });
         var listener = new OrderListener(broker);
         Assert.True(listener.WaitForsubscription.WaitOne(5000));
 
         broker.Publish(new Order { Number = 5 });
 
-        Assert.True(listener.Updated.Wait(5000));
-        Assert.Equal(new[] { 5 }, listener.Updates);
+        Assert.True(SpinWait.SpinUntil(() => listener.Updates.Count == 2, 5000));
+        Assert.Equal(new[] { 4, 5 }, listener.Updates);
         listener.Stop();
     }
 }

@@ -12,6 +12,12 @@ namespace QuaraNo.Common.MessageBroker.Listener
 			};
 		}
 
+		/// <summary>
+		/// The base constructor starts the subscription before the handler above is set, so a
+		/// message read in between goes to ForceUpdate instead of being dropped.
+		/// </summary>
+		protected override Action<T> onMessage { get => base.onMessage ?? this.ForceUpdate; set => base.onMessage = value; }
+
 		public virtual void ForceUpdate(T messageItem)
 		{
 		}

@@ -58,7 +58,7 @@ namespace QuaraNo.Common.MessageBroker.Listener
 				// reaching the subscription.
 				this.WaitForsubscription.Set();
 				T msg = null;
-				cancellationToken.Register(()=> {
+				using var registration = cancellationToken.Register(()=> {
 					Subscription.CancelWait();
 				});
 				while(!this.StopExecution && !cancellationToken.IsCancellationRequested)

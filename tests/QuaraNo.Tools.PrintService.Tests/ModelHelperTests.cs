@@ -6,6 +6,7 @@ namespace QuaraNo.Tools.PrintService.Tests;
 public class ModelHelperTests
 {
     public enum Tray { Upper = 1, Lower = 2 }
+    public enum Bin : byte { Top = 7 }
 
     [Fact]
     public void EnumsAreListedByValueAndName()
@@ -16,6 +17,7 @@ public class ModelHelperTests
 
         var list = typeof(Tray?).GetEnumKeyValueList();
         Assert.Equal(new[] { (1, "Upper"), (2, "Lower") }, list.Select(e => (e.Id, e.Label)));
+        Assert.Equal(7, Assert.Single(typeof(Bin).GetEnumKeyValueList()).Id);
         Assert.ThrowsAny<Exception>(() => typeof(int).GetEnumKeyValueList());
     }
 
@@ -41,6 +43,7 @@ public class ModelHelperTests
     {
         Assert.Equal(3, Modulus11.Calculate("12"));
         Assert.Equal(3, Modulus11.Calculate(12));
+        Assert.Equal(3m, Modulus11.Calculate(12.00m));
         Assert.Equal(0, Modulus11.Calculate("0"));
         Assert.Equal(1, Modulus11.Calculate("6"));
         Assert.Throws<FormatException>(() => Modulus11.Calculate("1-2"));

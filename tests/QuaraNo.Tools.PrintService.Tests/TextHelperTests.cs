@@ -10,10 +10,11 @@ public class TextHelperTests
     private enum Paper { A4, Letter }
 
     [Fact]
-    public void AsKeepsItemsOfTheRequestedTypeOnly()
+    public void ListsKeepItemsOfTheRequestedTypeAndSplitByUtf8Length()
     {
         var items = new List<object> { "a", 1, null!, new StringBuilder("b"), "c" };
         Assert.Equal(new[] { "a", "c" }, items.As<string>());
+        Assert.Equal(new[] { "a", "\U0001F600" }, new List<string> { "a\U0001F600" }.SplitOnUtf8BytesLength(4));
     }
 
     [Fact]
@@ -36,6 +37,8 @@ public class TextHelperTests
         var text = "say \"hi\"\n\tit's";
         Assert.Equal(text, text.Escape().Unescape());
         Assert.Equal("line\\nnext", "line\nnext".EscapeNewline());
+        Assert.Equal("a\\uD83D\\uDE00b", "a\U0001F600b".EscapeSurrogatePairs());
+        Assert.Equal("a\uD83D", "a\uD83D".EscapeSurrogatePairs());
         Assert.Equal(new[] { "lp", "-d", "office 1", "file.pdf" }, "lp -d \"office 1\" file.pdf".SplitAsArguments());
         Assert.Equal(new[] { "a", "", "b", "" }, "a,,b,".BreakIntoSegments(','));
     }
@@ -69,6 +72,8 @@ public class TextHelperTests
         Assert.Equal(new DateTime(2026, 12, 16), new DateTime(2026, 12, 7).AddWorkDays(7));
         Assert.Equal(new DateTime(2026, 12, 21), new DateTime(2026, 12, 18).AddWorkDays(1));
         Assert.Equal(new DateTime(2026, 12, 1), date.FirstOfMonth());
+        var plusTwo = TimeZoneInfo.CreateCustomTimeZone("plus two", TimeSpan.FromHours(2), "plus two", "plus two");
+        Assert.Equal("2026-12-14T12:00:00+02:00", new DateTime(2026, 12, 14, 10, 0, 0, DateTimeKind.Utc).ConvertDateToW3CTime(plusTwo));
     }
 
     [Fact]

@@ -16,7 +16,7 @@ public static class EnumTypeExtensions
             throw new Exception("Type must be an enum");
         var list = new List<EnumValueModel>();
         foreach (var enumValue in Enum.GetValues(newType))
-           list.Add(new EnumValueModel { Id = (int)enumValue, Label = enumValue.ToString() });
+           list.Add(new EnumValueModel { Id = Convert.ToInt32(enumValue), Label = enumValue.ToString() });
         return list;
     }
 }

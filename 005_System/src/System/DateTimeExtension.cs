@@ -76,9 +76,8 @@ namespace System
             // Now find the time offsets
             TimeSpan offset = timezoneInfo.GetUtcOffset(date);
 
-            // The clock text is converted to UTC yet the zone offset is appended; the result is
-            // only consistent with "Z" when the offset is zero.
-            return date.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss") +
+            // The clock text is the time in that zone, so it matches the offset appended to it.
+            return TimeZoneInfo.ConvertTime(date, timezoneInfo).ToString("yyyy-MM-ddTHH:mm:ss") +
                 (offset == TimeSpan.Zero ? "Z" : String.Format("{0}{1:00}:{2:00}", offset > TimeSpan.Zero ? "+" : "-", Math.Abs(offset.Hours), Math.Abs(offset.Minutes)));
         }
 

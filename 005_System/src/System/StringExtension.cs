@@ -276,6 +276,13 @@ public static partial class StringExtension
                         }
                         if (!inQuote && noQuote)
                         {
+                            // A word before the quote ends here, so an empty quoted argument
+                            // that follows it is still added on its own.
+                            if (arg.Length > 0)
+                            {
+                                result.Add(arg.ToString());
+                            }
+                            arg.Clear();
                             inQuote = true;
                         }
                         else
@@ -414,7 +421,8 @@ public static partial class StringExtension
         for (int i = 0; i < count; i++)
         {
             curChar = value[i];
-            if (curChar < '\uD800' || curChar > '\uDFFF') continue;
+            // Only a high surrogate followed by a low one is a pair; a lone surrogate stays as it is.
+            if (!char.IsSurrogatePair(value, i)) continue;
 
             // We found a surrogate.
             if (i != startIndex) sb.Append(value, startIndex, i - startIndex);

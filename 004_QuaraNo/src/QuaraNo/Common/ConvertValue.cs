@@ -161,11 +161,11 @@ namespace QuaraNo.Common
                 return value;
             }
 
-            // Enum and nullable enum types both take this path; isNullable makes an unmatched
-            // value give null for a nullable enum.
+            // Enum and nullable enum types both take this path with the given options; isNullable
+            // makes an unmatched value give null for a nullable enum.
             if (type.IsEnum())
             {
-                return ParseAsEnum(type, isNullable, value);
+                return ParseAsEnum(type, value, options | (isNullable ? ConvertValueOptions.IsNullable : ConvertValueOptions.None));
             }
 
             var otype = type.NormalizeFieldType();

@@ -60,7 +60,7 @@ namespace QuaraNo.Common
             // capped at 100%. Example: 1 of 3 gives 33.
             int tmpPercentage = _max > 0 ?
                 newValue < _max ?
-                (int)((float)newValue / (float)_max * 100d) :
+                (int)(newValue * 100L / _max) :
                 100 :
                 0;
 

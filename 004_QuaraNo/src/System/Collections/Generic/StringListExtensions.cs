@@ -65,10 +65,10 @@ public static class StringListExtensions
             var chars = str.ToCharArray();
             for (var i = 0; i < str.Length; i++)
             {
-                // Counts bytes one UTF-16 unit at a time, so a lone surrogate counts as a
-                // replacement character and the two halves of a pair may end up in different
-                // pieces.
-                var charbytes = Encoding.UTF8.GetByteCount(chars, i, 1);
+                // Counts bytes one character at a time; a surrogate pair is counted and kept
+                // together, and a lone surrogate counts as a replacement character.
+                var charcount = char.IsSurrogatePair(str, i) ? 2 : 1;
+                var charbytes = Encoding.UTF8.GetByteCount(chars, i, charcount);
                 // Starts a new piece before the char that would pass the limit; a char larger than
                 // chunkSize first flushes the current text, which may be empty.
                 if (chunk + charbytes > chunkSize)
@@ -77,8 +77,9 @@ public static class StringListExtensions
                     line.Clear();
                     chunk = 0;
                 }
-                line.Append(chars[i]);
+                line.Append(chars, i, charcount);
                 chunk += charbytes;
+                i += charcount - 1;
             }
             if (line.Length > 0)
                 chunkedList.Add(line.ToString());

@@ -85,9 +85,9 @@ public static class StringListExtensions
                 char[] a = item.ToCharArray();
                 for (var i = 0; i < item.Length; i++)
                 {
-                    // Each char is counted alone, so the two halves of a surrogate pair are each
-                    // counted separately and can land in different chunks.
-                    var currentCharByteCount = System.Text.Encoding.UTF8.GetByteCount(a, i, 1);
+                    // A surrogate pair is counted and kept together, so it never lands in two chunks.
+                    var charCount = char.IsSurrogatePair(item, i) ? 2 : 1;
+                    var currentCharByteCount = System.Text.Encoding.UTF8.GetByteCount(a, i, charCount);
                     //don't matter if one character split the byte limit.
                     //3rd party lib will handle by adding it in next chuck but don't it very in rare cases, so we don't need to check if a character can be broken up into sub char.
                     if (utf8Length + currentCharByteCount > chunkSize)
@@ -96,8 +96,9 @@ public static class StringListExtensions
                         sb.Clear();
                         utf8Length = 0;
                     }
-                    sb.Append(a[i]);
+                    sb.Append(a, i, charCount);
                     utf8Length += currentCharByteCount;
+                    i += charCount - 1;
                 }
                 if (sb.Length > 0)
                 {

@@ -67,7 +67,7 @@ namespace QuaraNo.Common.Lpr
         public List<string>? Duplex { set; get; }
 
         [CupsPropertyAttribute(Name = "OutputBin")]
-        [CupsPropertyAttribute(Name = "Media Type")]
+        [CupsPropertyAttribute(Name = "Output Bin")]
         public List<string>? OutputBin { set; get; }
 
         [CupsPropertyAttribute(Name = "StapleLocation")]

@@ -18,7 +18,7 @@ namespace QuaraNo.Common.Lpr
         /// Takes the job id from the first stdout line of lp, e.g. "request id is office-42 (1
         /// file(s))" gives "office-42".
         /// </summary>
-        public static Regex RxJob = new Regex("^request id is ([0-9a-zA-Z_-]+).*", 
+        public static Regex RxJob = new Regex("^request id is ([0-9a-zA-Z_\\-@\\.]+).*", 
                                                     RegexOptions.Compiled | RegexOptions.Singleline | RegexOptions.CultureInvariant);
 
         public readonly ILogger? Logger;
@@ -461,7 +461,7 @@ namespace QuaraNo.Common.Lpr
         /// </summary>
         public virtual (int ExitCode, List<string> StdOut, List<string> StdError) Execute(string command, string parameters, int? timeout, Dictionary<string, string>? env)
         {
-            var currentProcess = new System.Diagnostics.Process()
+            using var currentProcess = new System.Diagnostics.Process()
             {
                 EnableRaisingEvents = false
             };
@@ -489,8 +489,12 @@ namespace QuaraNo.Common.Lpr
             if (timeout != null) currentProcess.WaitForExit(timeout.Value);
             else currentProcess.WaitForExit();
 
-            // Reading ExitCode on a running process throws, so it is killed first.
-            if (!currentProcess.HasExited) currentProcess.Kill();
+            // Reading ExitCode on a running process throws, so it is killed and waited for first.
+            if (!currentProcess.HasExited)
+            {
+                currentProcess.Kill();
+                currentProcess.WaitForExit();
+            }
 
             var exitCode = currentProcess.ExitCode;
 

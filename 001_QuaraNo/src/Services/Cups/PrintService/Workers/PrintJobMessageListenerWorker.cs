@@ -61,55 +61,62 @@ namespace QuaraNo.Services.Cups.PrintService.Workers
                 throw new Exception("Failed to download " + item.DownloadUrl);
             }
 
-            var cups = PrinterService.GetPrintersWithDetails().FirstOrDefault(p => p.Printer == item.PrinterName)
-                        ?? throw new Exception("Couldn't find printer " + item.PrinterName);
-
-            if (GhostScriptAvailable)
+            try
             {
-                ValidatePdf(file);
-            }
-            else
-            {
-                Logger?.LogWarning("Ghostscript not available, skipping validation");
-            }
+                var cups = PrinterService.GetPrintersWithDetails().FirstOrDefault(p => p.Printer == item.PrinterName)
+                            ?? throw new Exception("Couldn't find printer " + item.PrinterName);
 
-            (bool result, string? description, string? jobId) printResult = PrinterService.PrintPDF(cups, item.Settings, file);
-
-            if (string.IsNullOrEmpty(item.ResultCallback) == false)
-            {
-                if(Uri.TryCreate(item.ResultCallback, UriKind.Absolute, out downloadUrl))
+                if (GhostScriptAvailable)
                 {
-                    try
-                    {
-                        downloadUrl.PostJson<ResponseModel>(new PrintJobResponseModel()
-                        {
-                            Data = new PrintJob()
-                            {
-                                JobId = printResult.jobId,
-                                State = "Queued"
-                            },
-                            Succes = printResult.result,
-                            Error = printResult.result == false ? printResult.description : null
-                        });
-                    }
-                    catch(Exception ex)
-                    {
-                        Logger?.LogError(ex, ex.Message);
-                    }
+                    ValidatePdf(file);
                 }
                 else
                 {
-                    Logger?.LogError("Invalid callback url " + item.ResultCallback);
+                    Logger?.LogWarning("Ghostscript not available, skipping validation");
+                }
+
+                (bool result, string? description, string? jobId) printResult = PrinterService.PrintPDF(cups, item.Settings, file);
+
+                if (string.IsNullOrEmpty(item.ResultCallback) == false)
+                {
+                    if(Uri.TryCreate(item.ResultCallback, UriKind.Absolute, out downloadUrl))
+                    {
+                        try
+                        {
+                            downloadUrl.PostJson<ResponseModel>(new PrintJobResponseModel()
+                            {
+                                Data = new PrintJob()
+                                {
+                                    JobId = printResult.jobId,
+                                    State = "Queued"
+                                },
+                                Succes = printResult.result,
+                                Error = printResult.result == false ? printResult.description : null
+                            });
+                        }
+                        catch(Exception ex)
+                        {
+                            Logger?.LogError(ex, ex.Message);
+                        }
+                    }
+                    else
+                    {
+                        Logger?.LogError("Invalid callback url " + item.ResultCallback);
+                    }
                 }
             }
-
-            try
+            finally
             {
-                File.Delete(file.FullName);
-            }
-            catch
-            {
-                Logger?.LogError("Can't delete tempfile " + file.FullName);
+                // Deleted on every path after the download, also when the printer is unknown or
+                // printing throws.
+                try
+                {
+                    File.Delete(file.FullName);
+                }
+                catch
+                {
+                    Logger?.LogError("Can't delete tempfile " + file.FullName);
+                }
             }
         }
     }

@@ -1,3 +1,4 @@
+using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using QuaraNo.Common;
 using QuaraNo.Common.WebClient;
@@ -61,6 +62,37 @@ public class HttpHelperTests : IDisposable
         Assert.Equal("{\"Ping\":1}", received.Task.Result.Trim());
         events.Shutdown();
         Assert.Equal(EventSourceHandler.EventSourceState.Closed, events.ReadyState);
+
+        var disposed = new EventSourceHandler(cms.Url + "/sse?client_id=disposed");
+        disposed.Connect();
+        cms.WaitFor("sse connected: disposed");
+        disposed.Dispose();
+        cms.WaitFor("sse disconnected: disposed", 10);
+    }
+
+    private class EventBlocks : EventSourceHandler
+    {
+        public readonly List<SseMessage> Published = new();
+
+        public EventBlocks() : base("http://127.0.0.1/") { }
+
+        protected override void PublishData(SseMessage message) => Published.Add(message);
+
+        public void Read(params string[] lines)
+        {
+            var buffer = new StringBuilder();
+            foreach (var line in lines) ReceivedMessage(CancellationToken.None, buffer, line);
+        }
+    }
+
+    [Fact]
+    public void EventSourceHandlerReadsEveryFieldOfABlock()
+    {
+        var blocks = new EventBlocks();
+        blocks.Read("id: 7", "event: job", "data: a", "data: b", "", ": comment", "");
+
+        var message = Assert.Single(blocks.Published);
+        Assert.Equal(("7", "job", "a\nb"), (message.Id, message.Event, message.Data));
     }
 
     [Fact]

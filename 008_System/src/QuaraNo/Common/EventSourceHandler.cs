@@ -151,8 +151,17 @@ public class EventSourceHandler : IDisposable
         _shutdownDone?.WaitOne(10000);
     }
 
+    /// <summary>
+    /// Ends the background loop through the instance-wide token, waits for it as Shutdown does,
+    /// and then releases the client and handles.
+    /// </summary>
     public void Dispose()
     {
+        _CancellationTokenSource.Cancel();
+        _shutdownDone?.WaitOne(10000);
+        _httpClient.Dispose();
+        _CancellationTokenSource.Dispose();
+        _shutdownDone?.Dispose();
     }
 
     protected virtual void SetReadyState(EventSourceState state)
@@ -245,7 +254,7 @@ public class EventSourceHandler : IDisposable
                 var client = GetClient();
                 // ResponseHeadersRead returns once headers arrive instead of buffering an endless
                 // body.
-                var httpResponse =
+                using var httpResponse =
                     await client.SendAsync(httpRequestMessage, HttpCompletionOption.ResponseHeadersRead,
                         cancellation);
 
@@ -309,8 +318,8 @@ public class EventSourceHandler : IDisposable
         if (!cancellationToken.IsCancellationRequested &&
             message.Length == 0) // dispatch event messages after an empty line
         {
-            // The whole block goes to the parser, which splits only at the first colon; "data: hi"
-            // then "" yields Data "hi" followed by two line breaks.
+            // The whole block goes to the parser, which reads each of its lines; "data: hi" then
+            // "" yields Data "hi".
             var sseMessage = ParseSseMessage(buffer.ToString());
             if (sseMessage != null)
             {
@@ -328,42 +337,45 @@ public class EventSourceHandler : IDisposable
         }
     }
 
-    protected virtual SseMessage ParseSseMessage(string line)
+    protected virtual SseMessage ParseSseMessage(string block)
     {
-        // Only the first field of a block is recognised; any later lines become part of its value.
-        var fieldIndex = line.IndexOf(SseFieldSeparator);
-        if (fieldIndex < 0)
+        SseMessage result = null;
+        // Every line of the block is a field; several data lines are joined with a line break.
+        foreach (var line in block.Split(Environment.NewLine))
         {
-            return null;
+            var fieldIndex = line.IndexOf(SseFieldSeparator);
+            if (fieldIndex < 0)
+            {
+                continue;
+            }
+
+            result ??= new SseMessage();
+            // Field names match case-insensitively; TrimStart below removes all leading whitespace.
+            var field = line.Substring(0, fieldIndex).ToLowerInvariant();
+            // An optional space (U+0020) after the colon 
+            var value = line.Substring(fieldIndex + 1).TrimStart();
+            switch (field)
+            {
+                case "data":
+                    result.Data = result.Data == null ? value : result.Data + "\n" + value;
+                    break;
+                case "retry":
+                    // A non-numeric value throws, ending the attempt and triggering a reconnect.
+                    result.Retry = int.Parse(value);
+                    break;
+                case "id":
+                    result.Id = value;
+                    break;
+                case "event":
+                    result.Event = value;
+                    break;
+                default:
+                    // comment or unknow event field
+                    break;
+            }
         }
 
-        var result = new SseMessage();
-        // Field names match case-insensitively; TrimStart below removes all leading whitespace,
-        // and trailing line breaks stay in the value.
-        var field = line.Substring(0, fieldIndex).ToLowerInvariant();
-        // An optional space (U+0020) after the colon 
-        var value = line.Substring(fieldIndex + 1).TrimStart();
-        switch (field)
-        {
-            case "data":
-                result.Data += value;
-                break;
-            case "retry":
-                // Trailing line breaks are accepted as whitespace, but a non-numeric value throws,
-                // ending the attempt and triggering a reconnect.
-                result.Retry = int.Parse(value);
-                break;
-            case "id":
-                result.Id = value;
-                break;
-            case "event":
-                result.Event = value;
-                break;
-            default:
-                // comment or unknow event field
-                break;
-        }
-
+        // Null when no line of the block holds a field.
         return result;
     }
 }

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using QuaraNo.Common;
@@ -19,6 +20,21 @@ public class HttpHelperTests : IDisposable
 
     private Uri At(string path) => new(cms.Url + path);
 
+    /// <summary>A loopback server that answers one request with the given status.</summary>
+    private static Uri AnswersOnce(HttpStatusCode status)
+    {
+        var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{CmsStandIn.FreePort()}/");
+        listener.Start();
+        listener.GetContextAsync().ContinueWith(context =>
+        {
+            context.Result.Response.StatusCode = (int)status;
+            context.Result.Response.Close();
+            listener.Stop();
+        });
+        return new Uri(listener.Prefixes.Single());
+    }
+
     [Fact]
     public void UriExtensionsPostJsonFetchAndDownload()
     {
@@ -34,7 +50,21 @@ public class HttpHelperTests : IDisposable
         Assert.Equal("%PDF-1.4 body", File.ReadAllText(file.FullName));
         file.Delete();
         Assert.Throws<DownloadFileFailedException>(() => At("/none.pdf").DownloadFile());
+
+        Assert.Equal("handled", AnswersOnce(HttpStatusCode.InternalServerError).PostJson<string>(new PrintJob(),
+            e => e is FetchFailedException { StatusCode: HttpStatusCode.InternalServerError } ? "handled" : e.Message));
     }
+
+#pragma warning disable SYSLIB0014 // WebRequest is what these helpers extend.
+    [Fact]
+    public void WebRequestsHandTheErrorBodyOnAndKeepTheOriginalFailure()
+    {
+        string? body = null;
+        Assert.Throws<WebException>(() => WebRequest.Create(cms.Url + "/missing").GetResponseString(b => body = b));
+        Assert.Equal("", body);
+        Assert.Throws<WebException>(() => WebRequest.Create($"http://127.0.0.1:{CmsStandIn.FreePort()}/").GetResponseAs<PrintJob>(null));
+    }
+#pragma warning restore SYSLIB0014
 
     [Fact]
     public void UrlsGetQueryParametersAndResolveToWhereTheyAreServed()

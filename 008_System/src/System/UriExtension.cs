@@ -204,6 +204,8 @@ namespace System
             }
             catch
             {
+                // A partly written file is removed, since the caller gets no name to delete it by.
+                downloadLocation?.Delete();
                 downloadLocation = null;
             }
 
@@ -327,7 +329,7 @@ namespace System
                     }
                 }
             }
-            catch (WebException ex)
+            catch (WebException ex) when (ex.Response != null)
             {
                 throw new Exception(new StreamReader(ex.Response.GetResponseStream()).ReadToEnd(), ex);
             }
@@ -365,7 +367,7 @@ namespace System
                         return stream.DeserializeObject<T>();
                     }
             }
-            catch (WebException ex)
+            catch (WebException ex) when (ex.Response != null)
             {
                 throw new Exception(new StreamReader(ex.Response.GetResponseStream()).ReadToEnd(), ex);
             }
@@ -392,7 +394,7 @@ namespace System
             {
                 return client.GetResponseString();
             }
-            catch (WebException ex)
+            catch (WebException ex) when (ex.Response != null)
             {
                 throw new Exception(new StreamReader(ex.Response.GetResponseStream()).ReadToEnd(), ex);
             }
@@ -442,10 +444,12 @@ namespace System
                         return JsonConvert.DeserializeObject<T>(ret);
                     }
             }
-            catch (WebException ex)
+            catch (WebException ex) when (ex.Response != null)
             {
                 // Only the error body is kept as the message. The WebException is not attached.
-                throw new Exception(new StreamReader(ex.Response.GetResponseStream()).ReadToEnd());
+                using (var errorResponse = ex.Response)
+                using (var reader = new StreamReader(errorResponse.GetResponseStream()))
+                    throw new Exception(reader.ReadToEnd());
             }
         }
 
@@ -494,7 +498,7 @@ namespace System
 
         public static string UploadFile(this Uri uri, Stream stream, string filename, System.Collections.Specialized.NameValueCollection formFields = null)
         {
-            var client = new HttpClient();
+            using var client = new HttpClient();
             return client.UploadFile(uri, stream, filename, formFields);
         }
 
@@ -526,8 +530,8 @@ namespace System
                 }
             // The reply body is returned whatever the status code, so server errors come back as
             // text and do not throw.
-            var response = client.PostAsync(uri, formData);
-            return response.Result.Content.ReadAsStringAsync().Result;
+            using var response = client.PostAsync(uri, formData).Result;
+            return response.Content.ReadAsStringAsync().Result;
         }
 
         #endregion
@@ -575,7 +579,7 @@ namespace System
                     return JsonConvert.DeserializeObject<T>(ret);
                 }
             }
-            catch (WebException ex)
+            catch (WebException ex) when (exceptionHandler != null || ex.Response != null)
             {
                 if (exceptionHandler == null)
                     throw new Exception(new StreamReader(ex.Response.GetResponseStream()).ReadToEnd());

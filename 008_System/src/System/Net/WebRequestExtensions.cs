@@ -18,17 +18,18 @@ namespace System.Net
         {
             try
             {
-                using (var response = wr.GetResponseAsync().Result)
+                using (var response = wr.GetResponseAsync().GetAwaiter().GetResult())
                 {
                     var stream = response.GetResponseStream();
                     using (var reader = new StreamReader(stream, Encoding.UTF8))
                         return JsonConvert.DeserializeObject<T>(reader.ReadToEnd());
                 }
             }
-            catch (WebException ex)
+            // GetResult throws the WebException itself, not wrapped. ex.Response is only present
+            // when the server answered; failures before any response, such as name resolution,
+            // have none and pass on untouched.
+            catch (WebException ex) when (ex.Response != null)
             {
-                // ex.Response is only present when the server answered. Failures before any
-                // response, such as name resolution, have none.
                 using (var stream = ex.Response.GetResponseStream())
                 {
                     using (var reader = new StreamReader(stream, Encoding.UTF8))
@@ -50,14 +51,14 @@ namespace System.Net
         {
             try
             {
-                using (var response = wr.GetResponseAsync().Result)
+                using (var response = wr.GetResponseAsync().GetAwaiter().GetResult())
                 {
                     var stream = response.GetResponseStream();
                     using (var reader = new StreamReader(stream, Encoding.UTF8))
                         return reader.ReadToEnd();
                 }
             }
-            catch (WebException ex)
+            catch (WebException ex) when (ex.Response != null)
             {
                 using (var stream = ex.Response.GetResponseStream())
                 {

@@ -38,12 +38,21 @@ public static partial class UriHttpClientExtension
 		// the intent. The caller owns the file and must delete it.
 		var tmpFile = new IO.FileInfo(GetTempFileName());
 
-		using(var fileStream = IO.File.Create(tmpFile.FullName))
+		try
 		{
-			using(var stream = await response.Content.ReadAsStreamAsync())
+			using(var fileStream = IO.File.Create(tmpFile.FullName))
 			{
-				await stream.CopyToAsync(fileStream);
+				using(var stream = await response.Content.ReadAsStreamAsync())
+				{
+					await stream.CopyToAsync(fileStream);
+				}
 			}
+		}
+		catch
+		{
+			// A partly written file is removed, since the caller gets no file to delete.
+			tmpFile.Delete();
+			throw;
 		}
 
 		// Refresh updates Length and Exists, which were captured before the content was written.

@@ -45,7 +45,7 @@ public static partial class UriHttpClientExtension
 	/// </summary>
 	public static async Task<string> GetAsync(this HttpRequestMessage requestMessage, bool useExceptionIfFailed)
 	{
-		var response = await _httpClient.Value.SendAsync(requestMessage);
+		using var response = await _httpClient.Value.SendAsync(requestMessage);
 		var result = await response.Content.ReadAsStringAsync();
 
 		if(useExceptionIfFailed && !response.IsSuccessStatusCode)

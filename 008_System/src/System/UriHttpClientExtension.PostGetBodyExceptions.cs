@@ -10,8 +10,8 @@ namespace System;
 public static partial class UriHttpClientExtension
 {
 	/// <summary>
-	/// The exceptionHandler is passed along but never invoked. Non-success statuses still throw
-	/// FetchFailedException.
+	/// A non-success status gives a FetchFailedException, which goes to exceptionHandler when one
+	/// is given, and whose result is then returned; without a handler it is thrown.
 	/// </summary>
 	public static T PostJson<T>(this Uri uri, object model, Func<Exception, T> exceptionHandler)
 		=> PostInBody<T>(uri, JsonConvert.SerializeObject(model), null, exceptionHandler);
@@ -65,7 +65,12 @@ public static partial class UriHttpClientExtension
 
 		if(!response.IsSuccessStatusCode)
 		{
-			throw new FetchFailedException(result, response.StatusCode);
+			var exception = new FetchFailedException(result, response.StatusCode);
+			if(exceptionHandler != null)
+			{
+				return exceptionHandler(exception);
+			}
+			throw exception;
 		}
 
 		return GetJsonResult<T>(result);

@@ -63,7 +63,9 @@ public static class UriResolveExtensions
     public static async Task<Uri> ResolveUrlAsync(this Uri uri, HttpMethod method)
     {
         var client = _clientWithAutoRedirect.Value;
-        var res = await client.SendAsync(UriHttpClientExtension.HttpRequestForGet(uri));
+        var request = UriHttpClientExtension.HttpRequestForGet(uri);
+        request.Method = GetMethod(method);
+        using var res = await client.SendAsync(request);
         res.EnsureSuccessStatusCode();
         // After redirects this is the last URI requested, i.e. the final location; failures throw
         // before reaching here.

@@ -294,9 +294,8 @@ public class WebClientHelper : WebClientHelperBase
     }
     public virtual async Task<string?> PostForm(string path, Dictionary<string, string>? values, Action<HttpRequestMessage>? onBeforePost, CancellationToken cancellationToken)
     {
-        // With a null dictionary an empty sequence is not supplied; callers should pass an empty
-        // dictionary for an empty form.
-        var content = new FormUrlEncodedContent(values?.Select(kv => new KeyValuePair<string, string>(kv.Key, kv.Value))!);
+        // A null dictionary posts an empty form.
+        var content = new FormUrlEncodedContent(values?.Select(kv => new KeyValuePair<string, string>(kv.Key, kv.Value)) ?? []);
         
         var requestMessage = CreateDefaultRequestMessage(HttpMethod.Post);
         requestMessage.RequestUri = GetUri(path);
@@ -398,7 +397,7 @@ public class WebClientHelper : WebClientHelperBase
                 
                 // ResponseHeadersRead returns as soon as headers arrive so the body can be read as
                 // it streams instead of being buffered whole.
-                var result = await Client.SendAsync(response, httpCompletionOption ?? HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+                using var result = await Client.SendAsync(response, httpCompletionOption ?? HttpCompletionOption.ResponseHeadersRead, cancellationToken);
                 
                 if (!result.IsSuccessStatusCode)
                 {
@@ -537,7 +536,7 @@ public class WebClientHelper : WebClientHelperBase
                 
             // This send ignores the cancellation token; cancellation is only applied once the body
             // is being read.
-            var result = await Client.SendAsync(response, HttpCompletionOption.ResponseHeadersRead);
+            using var result = await Client.SendAsync(response, HttpCompletionOption.ResponseHeadersRead);
             if (!result.IsSuccessStatusCode)
             {
                 string? responseData = await result.Content.ReadAsStringAsync();
@@ -565,7 +564,7 @@ public class WebClientHelper : WebClientHelperBase
         }
         catch (Exception e)
         {
-            Logger?.LogError(e.Message, e);
+            Logger?.LogError(e, e.Message);
             Console.Error.WriteLine(e.Message);
             throw;
         }

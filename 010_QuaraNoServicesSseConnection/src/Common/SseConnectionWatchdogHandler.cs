@@ -15,8 +15,9 @@ public class SseConnectionWatchdogHandler
     public readonly SseSettings Settings;
 
     /// <summary>
-    /// Each state field holds DateTime.Now ticks or 0. It is written and read only through
-    /// Interlocked, so the watchdog can run on another thread.
+    /// Each state field holds DateTime.UtcNow ticks or 0, so a daylight saving shift does not move
+    /// them. It is written and read only through Interlocked, so the watchdog can run on another
+    /// thread.
     /// </summary>
     private long Connecting;
 
@@ -46,7 +47,7 @@ public class SseConnectionWatchdogHandler
     /// </summary>
     public virtual void SetConnecting()
     {
-        Interlocked.Exchange(ref Connecting, DateTime.Now.Ticks);
+        Interlocked.Exchange(ref Connecting, DateTime.UtcNow.Ticks);
         Interlocked.Exchange(ref Connected, 0);
         Interlocked.Exchange(ref Closed, 0);
         Interlocked.Exchange(ref LastMessage, 0);
@@ -55,7 +56,7 @@ public class SseConnectionWatchdogHandler
     public virtual void SetConnected()
     {
         Interlocked.Exchange(ref Connecting, 0);
-        Interlocked.Exchange(ref Connected, DateTime.Now.Ticks);
+        Interlocked.Exchange(ref Connected, DateTime.UtcNow.Ticks);
         Interlocked.Exchange(ref Closed, 0);
         Interlocked.Exchange(ref LastMessage, 0);
     }
@@ -64,7 +65,7 @@ public class SseConnectionWatchdogHandler
     {
         Interlocked.Exchange(ref Connecting, 0);
         Interlocked.Exchange(ref Connected, 0);
-        Interlocked.Exchange(ref Closed, DateTime.Now.Ticks);
+        Interlocked.Exchange(ref Closed, DateTime.UtcNow.Ticks);
         Interlocked.Exchange(ref LastMessage, 0);
     }
 
@@ -72,7 +73,7 @@ public class SseConnectionWatchdogHandler
     /// Only meaningful while connected. The other setters clear it, so a message that comes in
     /// before SetConnected is forgotten.
     /// </summary>
-    public virtual void SetLastMessage() => Interlocked.Exchange(ref LastMessage, DateTime.Now.Ticks);
+    public virtual void SetLastMessage() => Interlocked.Exchange(ref LastMessage, DateTime.UtcNow.Ticks);
 
     /// <summary>
     /// Meant to be called periodically. It takes a snapshot of all four values and invokes
@@ -80,7 +81,7 @@ public class SseConnectionWatchdogHandler
     /// </summary>
     public virtual void TimeoutValidation()
     {
-        var now = DateTime.Now.Ticks;
+        var now = DateTime.UtcNow.Ticks;
         var connecting = Interlocked.Read(ref Connecting);
         var connection = Interlocked.Read(ref Connected);
         var cls = Interlocked.Read(ref Closed);
@@ -182,13 +183,13 @@ public class SseConnectionWatchdogHandler
     }
 
     /// <summary>
-    /// Converts stored ticks back to a DateTime. Zero, the "not set" marker, gives null.
+    /// Converts stored ticks back to a DateTime in UTC. Zero, the "not set" marker, gives null.
     /// </summary>
     public virtual DateTime? GetFromTicks(ref long referencedValue)
     {
         long value = Interlocked.Read(ref referencedValue);
         if (value != 0)
-            return DateTime.MinValue.AddTicks(value);
+            return new DateTime(value, DateTimeKind.Utc);
 
         return null;
     }

@@ -22,7 +22,7 @@ namespace QuaraNo.Tools.PrintService
 		public static IHostBuilder CreateHostBuilder(string[] args)
 		{
 			// UseSystemd ties startup and shutdown to systemd when running under it.
-			return Host.CreateDefaultBuilder()
+			return Host.CreateDefaultBuilder(args)
 					.UseSystemd()
 					.ConfigureLogging((context, builder) => ConfigureLogging(context, builder))
 					.ConfigureServices((hostContext, services) => ConfigureServices(hostContext, services));

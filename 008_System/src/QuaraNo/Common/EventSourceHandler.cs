@@ -152,13 +152,13 @@ public class EventSourceHandler : IDisposable
     }
 
     /// <summary>
-    /// Ends the background loop through the instance-wide token, waits for it as Shutdown does,
+    /// Ends the background loop through the instance-wide token, waits for it through Shutdown,
     /// and then releases the client and handles.
     /// </summary>
     public void Dispose()
     {
         _CancellationTokenSource.Cancel();
-        _shutdownDone?.WaitOne(10000);
+        Shutdown();
         _httpClient.Dispose();
         _CancellationTokenSource.Dispose();
         _shutdownDone?.Dispose();

@@ -35,12 +35,11 @@ public static partial class UriHttpClientExtension
 		=> client.UploadFile(uri, stream, filename, mimetype, DefaultFormVariable, formFields);
 
 	/// <summary>
-	/// The name fieVariableName stands as it is; it is the form part name, which defaults to
-	/// DefaultFormVariable.
+	/// fileVariableName is the form part name, which defaults to DefaultFormVariable.
 	/// </summary>
-	public static string UploadFile(this HttpClient client, Uri uri, IO.Stream stream, string? filename, string? mimetype, string fieVariableName, Collections.Specialized.NameValueCollection? formFields = null)
+	public static string UploadFile(this HttpClient client, Uri uri, IO.Stream stream, string? filename, string? mimetype, string fileVariableName, Collections.Specialized.NameValueCollection? formFields = null)
 		=> client
-			.UploadFileAsync(uri, stream, filename, mimetype, fieVariableName, formFields)
+			.UploadFileAsync(uri, stream, filename, mimetype, fileVariableName, formFields)
 			.GetAwaiter()
 			.GetResult();
 
@@ -48,14 +47,14 @@ public static partial class UriHttpClientExtension
 	/// The status code is never checked; an error response body comes back as if it were the
 	/// result. The caller's stream is not disposed here.
 	/// </summary>
-	public static async Task<string> UploadFileAsync(this HttpClient client, Uri uri, IO.Stream stream, string? filename, string? mimetype, string fieVariableName, Collections.Specialized.NameValueCollection? formFields = null)
+	public static async Task<string> UploadFileAsync(this HttpClient client, Uri uri, IO.Stream stream, string? filename, string? mimetype, string fileVariableName, Collections.Specialized.NameValueCollection? formFields = null)
 	{
 		var multiPartFormContent = new MultipartFormDataContent();
 		var fileStreamContent = new StreamContent(stream);
 		fileStreamContent.Headers.ContentType = new Net.Http.Headers.MediaTypeHeaderValue(mimetype ?? ApplicationOctetStream);
 
 		// A null filename is sent as upload.bin, and a null mimetype as application/octet-stream.
-		multiPartFormContent.Add(fileStreamContent, fieVariableName, filename ?? "upload.bin");
+		multiPartFormContent.Add(fileStreamContent, fileVariableName, filename ?? "upload.bin");
 
 		if(formFields?.Count > 0)
 		{

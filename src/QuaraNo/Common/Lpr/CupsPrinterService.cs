@@ -31,7 +31,7 @@ namespace QuaraNo.Common.Lpr
         /// Matches lpstat lines such as "printer office-1 is idle." and captures the name; lines
         /// for other states or classes are skipped.
         /// </summary>
-        private Regex rxrinter = new("^printer\\ ([a-zA-Z0-9_\\-@\\.]+)\\ .*", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private Regex rxPrinter = new("^printer\\ ([a-zA-Z0-9_\\-@\\.]+)\\ .*", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         /// <summary>
         /// Doubles backslashes before a quote and escapes the quote, and doubles trailing
@@ -62,7 +62,7 @@ namespace QuaraNo.Common.Lpr
         public virtual List<string>? ParseLpStatOutput(List<string>? stdout)
         {
             if (stdout is null) return null;
-            return stdout.Select(l=>rxrinter.Match(l))
+            return stdout.Select(l=>rxPrinter.Match(l))
                          .Where(m=>m.Success)
                          .Select(m=>m.Groups[1].Value)
                          .ToList();

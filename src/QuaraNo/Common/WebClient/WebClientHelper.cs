@@ -52,7 +52,7 @@ public class WebClientHelper : WebClientHelperBase
         return Deserialize<T?>(data);
     }
     
-    public virtual bool useCrsf { get; set; }
+    public virtual bool useCsrf { get; set; }
     public virtual bool AddUseragent { get; set; }
 
     protected virtual HttpRequestMessage CreateDefaultRequestMessage(HttpMethod method)
@@ -87,7 +87,7 @@ public class WebClientHelper : WebClientHelperBase
             request.Headers.UserAgent.Clear();
             request.Headers.UserAgent.TryParseAdd(UserAgent);
         }
-        if (useCrsf)
+        if (useCsrf)
         {
             var csrfToken = GetCsrfToken();
             if (csrfToken != null)
@@ -377,27 +377,27 @@ public class WebClientHelper : WebClientHelperBase
         {
             try
             {
-                var response = CreateDefaultRequestMessage(method, GetUri(path));
-                response.Headers.Connection.Add("keep-alive");
-                response.Headers.CacheControl = new CacheControlHeaderValue()
+                var requestMessage = CreateDefaultRequestMessage(method, GetUri(path));
+                requestMessage.Headers.Connection.Add("keep-alive");
+                requestMessage.Headers.CacheControl = new CacheControlHeaderValue()
                 {
                     NoCache = true
                 };
-                response.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("text/event-stream"));
+                requestMessage.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("text/event-stream"));
                 
-                onBeforePost?.Invoke(response);
+                onBeforePost?.Invoke(requestMessage);
                 onStateChange?.Invoke(SseStateChange.Connecting, null);
                 
                 if (method != HttpMethod.Get)
                 {
                     // The same payload object is attached on every reconnect attempt, so content
                     // that cannot be sent twice may fail after the first attempt.
-                    response.Content = payload;
+                    requestMessage.Content = payload;
                 }
                 
                 // ResponseHeadersRead returns as soon as headers arrive so the body can be read as
                 // it streams instead of being buffered whole.
-                using var result = await Client.SendAsync(response, httpCompletionOption ?? HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+                using var result = await Client.SendAsync(requestMessage, httpCompletionOption ?? HttpCompletionOption.ResponseHeadersRead, cancellationToken);
                 
                 if (!result.IsSuccessStatusCode)
                 {
@@ -528,15 +528,15 @@ public class WebClientHelper : WebClientHelperBase
     {
         try
         {
-            var response = CreateDefaultRequestMessage(method);
-            response.RequestUri = GetUri(path);
-            response.Content = payload;
+            var requestMessage = CreateDefaultRequestMessage(method);
+            requestMessage.RequestUri = GetUri(path);
+            requestMessage.Content = payload;
                 
-            onBeforePost?.Invoke(response);
+            onBeforePost?.Invoke(requestMessage);
                 
             // This send ignores the cancellation token; cancellation is only applied once the body
             // is being read.
-            using var result = await Client.SendAsync(response, HttpCompletionOption.ResponseHeadersRead);
+            using var result = await Client.SendAsync(requestMessage, HttpCompletionOption.ResponseHeadersRead);
             if (!result.IsSuccessStatusCode)
             {
                 string? responseData = await result.Content.ReadAsStringAsync();

@@ -84,12 +84,12 @@ public class SseConnectionWatchdogHandler
         var now = DateTime.UtcNow.Ticks;
         var connecting = Interlocked.Read(ref Connecting);
         var connection = Interlocked.Read(ref Connected);
-        var cls = Interlocked.Read(ref Closed);
+        var closed = Interlocked.Read(ref Closed);
         var message = Interlocked.Read(ref LastMessage);
 
         // The four reads are separate, so the snapshot may mix states if a setter runs at the same
         // moment.
-        var result = TimeoutValidation(now, connecting, connection, cls, message);
+        var result = TimeoutValidation(now, connecting, connection, closed, message);
 
         switch (result)
         {
@@ -132,17 +132,17 @@ public class SseConnectionWatchdogHandler
 
         if (connecting != 0)
         {
-            var connTts = new TimeSpan(now - connecting);
+            var connectingElapsed = new TimeSpan(now - connecting);
             // Strictly greater, so with a 5-minute timeout a connect attempt at exactly 5 minutes
             // still passes.
-            if (connTts.TotalMinutes > connTimeout)
+            if (connectingElapsed.TotalMinutes > connTimeout)
                 return WatchdogResult.ConnectingFailed;
         }
 
         if (closed != 0)
         {
-            var closedTts = new TimeSpan(now - closed);
-            if (closedTts.TotalMinutes > connTimeout)
+            var closedElapsed = new TimeSpan(now - closed);
+            if (closedElapsed.TotalMinutes > connTimeout)
                 return WatchdogResult.ConnectionClosedTimeout;
         }
 
@@ -153,8 +153,8 @@ public class SseConnectionWatchdogHandler
         {
             // use the greater of lastMessage and connection
             var timeoutStart = Math.Max(connection, lastMessage);
-            var lastMsgtts = new TimeSpan(now - timeoutStart);
-            if (lastMsgtts.TotalMinutes > msgTimeout)
+            var lastMessageElapsed = new TimeSpan(now - timeoutStart);
+            if (lastMessageElapsed.TotalMinutes > msgTimeout)
                 return WatchdogResult.LastMessageTimeout;
 
             return WatchdogResult.Connected;

@@ -81,7 +81,7 @@ namespace System
                 (offset == TimeSpan.Zero ? "Z" : String.Format("{0}{1:00}:{2:00}", offset > TimeSpan.Zero ? "+" : "-", Math.Abs(offset.Hours), Math.Abs(offset.Minutes)));
         }
 
-        public static string Rfc3999(this DateTime datetime)
+        public static string Rfc3339(this DateTime datetime)
         {
             DateTime utc_time = TimeZoneInfo.ConvertTime(datetime, TimeZoneInfo.Utc);
             // The invariant culture keeps separators fixed; K writes "Z" because the value has UTC

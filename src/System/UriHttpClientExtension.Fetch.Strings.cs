@@ -32,16 +32,16 @@ public static partial class UriHttpClientExtension
 
 	public static async Task<string> FetchAsync(this Uri uri, Dictionary<string, string> headers, bool useExceptionIfFailed)
 	{
-		var result = await FetchWitHeadersAsync(uri, headers, useExceptionIfFailed);
+		var result = await FetchWithHeadersAsync(uri, headers, useExceptionIfFailed);
 		return result.Body;
 	}
 
 	/// <summary>
 	/// These headers-returning overloads default to throwing on a non-success status.
 	/// </summary>
-	public static async Task<GetResult> FetchWitHeadersAsync(this Uri uri)
-		=> await FetchWitHeadersAsync(uri, null, true);
+	public static async Task<GetResult> FetchWithHeadersAsync(this Uri uri)
+		=> await FetchWithHeadersAsync(uri, null, true);
 
-	public static async Task<GetResult> FetchWitHeadersAsync(this Uri uri, Dictionary<string, string> headers)
-		=> await FetchWitHeadersAsync(uri, headers, true);
+	public static async Task<GetResult> FetchWithHeadersAsync(this Uri uri, Dictionary<string, string> headers)
+		=> await FetchWithHeadersAsync(uri, headers, true);
 }

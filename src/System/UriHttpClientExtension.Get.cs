@@ -41,7 +41,7 @@ public static partial class UriHttpClientExtension
 
 	/// <summary>
 	/// The response is read before the status check so FetchFailedException carries the body. A
-	/// leading byte order mark is removed, as in FetchWitHeadersAsync.
+	/// leading byte order mark is removed, as in FetchWithHeadersAsync.
 	/// </summary>
 	public static async Task<string> GetAsync(this HttpRequestMessage requestMessage, bool useExceptionIfFailed)
 	{

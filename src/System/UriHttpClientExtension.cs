@@ -18,7 +18,7 @@ public static partial class UriHttpClientExtension
 	/// Only http and https schemes are sent; any other scheme throws InvalidProtocolException
 	/// before a request is built.
 	/// </summary>
-	public static async Task<GetResult> FetchWitHeadersAsync(this Uri uri, Dictionary<string, string> headers, bool useExceptionIfFailed)
+	public static async Task<GetResult> FetchWithHeadersAsync(this Uri uri, Dictionary<string, string> headers, bool useExceptionIfFailed)
 	{
 		switch(GetProtocol(uri.Scheme))
 		{

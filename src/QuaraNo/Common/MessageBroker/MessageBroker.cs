@@ -22,7 +22,7 @@ namespace QuaraNo.Common.MessageBroker
 
 		protected ConcurrentDictionary<string, IBrokerChannel> ChannelsByWildcard = new ConcurrentDictionary<string, IBrokerChannel>();
 
-		protected GenericMethodHandler<MessageBroker> CreateEnvelopMethodInfoCache = new GenericMethodHandler<MessageBroker>(nameof(PushToChannel));
+		protected GenericMethodHandler<MessageBroker> PushToChannelMethodInfoCache = new GenericMethodHandler<MessageBroker>(nameof(PushToChannel));
 
 		public MessageBroker(){}
 
@@ -194,7 +194,7 @@ namespace QuaraNo.Common.MessageBroker
 			// For object the run-time type is used, so a Foo passed as object still reaches the
 			// Foo channel.
 			Type messageType = typeof(T) == typeof(object) ? message.GetType() : typeof(T);
-			return  this.CreateEnvelopMethodInfoCache.GetGenericMethod(messageType).Invoke(this, new object[] { topic, message, ttl }) as string;
+			return  this.PushToChannelMethodInfoCache.GetGenericMethod(messageType).Invoke(this, new object[] { topic, message, ttl }) as string;
 		}
 
 		protected virtual string PushToChannel<T>(string topic, T message, int? ttl) where T : class, new()

@@ -247,8 +247,6 @@ public static partial class StringExtension
             Boolean noQuote = true;
             Boolean inQuote = false;
 
-            var space = ' ';
-
             for (int i = 0; i < text.Length; i++)
             {
                 switch (text[i])
@@ -266,7 +264,7 @@ public static partial class StringExtension
                         {
                             // Quotes inside a quoted argument that are not followed by a space are
                             // kept as part of the value.
-                            if (i + 1 >= text.Length || text[i + 1] == space)
+                            if (i + 1 >= text.Length || text[i + 1] == ' ')
                             {
                                 result.Add(arg.ToString());
                                 arg.Clear();

@@ -20,8 +20,7 @@ public static class JsonConvertExtensions
         // A plain JsonSerializer uses default settings; JsonConvert.DefaultSettings is not applied
         // here.
         var js = new JsonSerializer();
-        var searchResult = js.Deserialize<T>(jtr);
-        return searchResult;
+        return js.Deserialize<T>(jtr);
     }
 
     /// <summary>
@@ -36,7 +35,6 @@ public static class JsonConvertExtensions
         using var sr = new StreamReader(stream);
         using var jsr = new JsonTextReader(sr);
         var js = new JsonSerializer();
-        var searchResult = js.Deserialize<T>(jsr);
-        return searchResult;
+        return js.Deserialize<T>(jsr);
     }
 }

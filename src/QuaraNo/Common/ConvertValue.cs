@@ -181,8 +181,7 @@ namespace QuaraNo.Common
                 }
                 else
                 {
-                    var function = TypeActivatorHelper[otype];
-                    return function.Invoke(value);
+                    return TypeActivatorHelper[otype].Invoke(value);
                 }
             }
 

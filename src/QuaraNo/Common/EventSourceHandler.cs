@@ -216,9 +216,8 @@ public class EventSourceHandler : IDisposable
 
     protected virtual HttpRequestMessage GetRequestMessage(string url)
     {
-        var requestMessage = new HttpRequestMessage(System.Net.Http.HttpMethod.Get, url)
+        return new HttpRequestMessage(System.Net.Http.HttpMethod.Get, url)
             { Headers = { Accept = { new MediaTypeWithQualityHeaderValue("text/event-stream") } } };
-        return requestMessage;
     }
 
     protected virtual HttpRequestMessage GetRequestMessagePost(string url, object payload)
@@ -233,10 +232,8 @@ public class EventSourceHandler : IDisposable
 
     protected virtual HttpContent GetPostPayload(object payload)
     {
-        var httpContent =
-            new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(payload), Encoding.UTF8,
+        return new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(payload), Encoding.UTF8,
                 "application/json");
-        return httpContent;
     }
 
     protected virtual async Task ConnectAndListen(CancellationToken cancellation, string url, object payload)

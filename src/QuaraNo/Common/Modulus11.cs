@@ -50,7 +50,7 @@ namespace QuaraNo.Common
         public static decimal Calculate(decimal number)
         {
             // G29 drops the trailing zeros of the scale, so 12.00 gives the digits "12".
-            return (decimal)Calculate(number.ToString("G29"));
+            return Calculate(number.ToString("G29"));
         }
     }
 }

@@ -78,11 +78,10 @@ namespace QuaraNo.Common.Extensions
             string filename)
         {
             // A null filename throws when its Length is read.
-            string value = filename;
             // The shell metacharacters are the set (space) #$&?[]\'"`^*{};()<>~!|
-            for (int i = 0; i < value.Length; ++i)
+            for (int i = 0; i < filename.Length; ++i)
             {
-                char c = value[i];
+                char c = filename[i];
                 // Each metacharacter gets one backslash; for example "a b&c" becomes "a\ b\&c".
                 if (Escape.Contains(c))
                 {

@@ -133,8 +133,7 @@ namespace QuaraNo.Common.Lpr
             // Unknown keys are ignored, so the result is never null even with no matches.
             CupsPrinterAttributes ret = new ();
 
-            var l = SplitKeyValueLine(line);
-            foreach (var kv in l)
+            foreach (var kv in SplitKeyValueLine(line))
             {
                 foreach (var prop in typeof(CupsPrinterAttributes).GetProperties())
                 {
@@ -286,7 +285,7 @@ namespace QuaraNo.Common.Lpr
             // Copies defaults to 1 when unset.
             parameters.Add($"-# {s.Copies.GetValueOrDefault(1)}");
             if (s.Scaling != null) parameters.Add($"-o scaling={s.Scaling}");
-            if (s.Raw == true) parameters.Add(($"-l"));
+            if (s.Raw == true) parameters.Add("-l");
             if (!s.Options.IsEmpty())
             {
                 foreach (var opt in s.Options!)
@@ -344,8 +343,7 @@ namespace QuaraNo.Common.Lpr
             }
 
             var lpExe = checkLp.StdOut.FirstOrDefault() ?? throw new Exception("Can't find lp");
-            var lpexeExists = File.Exists(lpExe);
-            if (lpexeExists == false)
+            if (File.Exists(lpExe) == false)
             {
                 throw new Exception($"{lpExe} doesn't seem to be available");
             }
@@ -411,8 +409,7 @@ namespace QuaraNo.Common.Lpr
             var lprexe = check.StdOut.FirstOrDefault() ?? throw new Exception("Can't find lpr");
 
 
-            var exeExists = File.Exists(lprexe);
-            if (exeExists == false)
+            if (File.Exists(lprexe) == false)
             {
                 throw new Exception($"{lprexe} doesn't seem to be available");
             }

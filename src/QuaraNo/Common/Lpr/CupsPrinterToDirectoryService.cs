@@ -25,8 +25,7 @@ namespace QuaraNo.Common.Lpr
             // the same timestamp.
             var id = Interlocked.Increment(ref printCount);
             var dir = "./printfiles";
-            var exists = PathHelpers.DirectoryExists(dir);
-            if (exists == false)
+            if (PathHelpers.DirectoryExists(dir) == false)
             {
                 throw new Exception("Output directory does not exist");
             }

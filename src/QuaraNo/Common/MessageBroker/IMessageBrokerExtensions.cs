@@ -11,10 +11,9 @@ public static class IMessageBrokerExtensions
 		// Null is rejected here because reflection cannot infer a type from it.
 		if (message == null) throw new NullReferenceException();
 
-		string msg = typeof(IMessageBroker).GetMethods()
+		return typeof(IMessageBroker).GetMethods()
 						.First(m => m.Name == nameof(IMessageBroker.Publish) && m.ContainsGenericParameters && m.GetParameters().Length == 1)
 						.MakeGenericMethod(messageType)
 						.Invoke(broker, new[]{message}) as string;
-		return msg;
 	}
 }

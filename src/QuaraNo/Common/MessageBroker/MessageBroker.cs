@@ -132,12 +132,12 @@ namespace QuaraNo.Common.MessageBroker
 		/// </summary>
 		public virtual string PushRegister<T>(T message) where T : class, new()
 		{
-			return PushRegister<T>((string)null, message, null);
+			return PushRegister<T>(null, message, null);
 		}
 
 		public virtual string PushRegister<T>(T message, int? ttl) where T : class, new()
 		{
-			return PushRegister<T>((string)null, message, ttl);
+			return PushRegister<T>(null, message, ttl);
 		}
 
 		public virtual string PushRegister<T>(string channelName, T message) where T : class, new()
@@ -165,19 +165,19 @@ namespace QuaraNo.Common.MessageBroker
 
 		public virtual string Publish<T>(T message) where T : class, new()
 		{
-			return Publish<T>((string)null, message, null);
+			return Publish<T>(null, message, null);
 		}
 
 		public virtual string Publish<T>(T message, int? ttl) where T : class, new()
 		{
-			return Publish<T>((string)null, message, ttl);
+			return Publish<T>(null, message, ttl);
 		}
 
 		public virtual string Publish<T>(string channel, T message) where T : class, new()
 		{
 			// Routed through object so the run-time type of the message picks the generic
 			// PushToChannel below.
-			return Publish<object>(channel,  !string.IsNullOrEmpty(channel) ? (object)message : (object)message, null);
+			return Publish<object>(channel, message, null);
 		}
 
 		public string Publish(string channel, object message)
@@ -318,7 +318,7 @@ namespace QuaraNo.Common.MessageBroker
 
 		protected virtual MessageBrokerEnvelop<T> CreateEnvelop<T>(T message, int? ttl) where T : class, new()
 		{
-			return CreateEnvelop<T>((string)null, message, ttl);
+			return CreateEnvelop<T>(null, message, ttl);
 		}
 
 		protected virtual MessageBrokerEnvelop<T> CreateEnvelop<T>(string channel, T message) where T : class, new()

@@ -120,8 +120,7 @@ public class WebClientHelper : WebClientHelperBase
     
     public virtual Uri? CombineUrl(string baseUrl, string relativePath)
     {
-        Uri baseUri = new Uri(baseUrl);
-        return CombineUrl(baseUri, relativePath);
+        return CombineUrl(new Uri(baseUrl), relativePath);
     }
     /// <summary>
     /// The base path gets a trailing slash and the relative path loses one leading slash, so
@@ -142,9 +141,7 @@ public class WebClientHelper : WebClientHelperBase
         
         // A null or empty path resolves to the base address with its trailing slash.
         Uri relativeUri = new Uri(relativePath ?? string.Empty, UriKind.Relative);
-        Uri combinedUri = new Uri(baseUriBuilder.Uri, relativeUri);
-        
-        return combinedUri;
+        return new Uri(baseUriBuilder.Uri, relativeUri);
     }
 
 
@@ -176,8 +173,7 @@ public class WebClientHelper : WebClientHelperBase
     protected virtual T? Deserialize<T>(string? responseDataString)
     {
         // A null response string is passed on unchecked; an empty body yields default(T).
-        var data = JsonConvert.DeserializeObject<T>(responseDataString!);
-        return data;
+        return JsonConvert.DeserializeObject<T>(responseDataString!);
     }
     
 

@@ -57,7 +57,7 @@ namespace QuaraNo.Services.Cups.PrintService.Workers
             }
 
             Logger?.LogInformation("Post capabilities to " + item?.ReplyAddress);
-            var response = (new Uri(item.ReplyAddress)).PostJson<ResponseModel>(capabilities);
+            var response = new Uri(item.ReplyAddress).PostJson<ResponseModel>(capabilities);
             if (response.Succes)
             {
                 Logger?.LogInformation("Posted capabilities to server");

@@ -90,7 +90,7 @@ namespace QuaraNo.Services.Cups.PrintService.Workers
             query.Add("client_id", clientId);
             builder.Query = query.ToString();
             Logger?.LogInformation($"Connection url: {builder}");
-            return (builder).ToString();
+            return builder.ToString();
         }
 
         protected virtual async Task ListenToStream(WebClientHelper webClient, string path, CancellationToken cancellation)

@@ -79,11 +79,11 @@ namespace QuaraNo.Services.Cups.PrintService.Workers
 
                 if (string.IsNullOrEmpty(item.ResultCallback) == false)
                 {
-                    if(Uri.TryCreate(item.ResultCallback, UriKind.Absolute, out downloadUrl))
+                    if(Uri.TryCreate(item.ResultCallback, UriKind.Absolute, out var callbackUrl))
                     {
                         try
                         {
-                            downloadUrl.PostJson<ResponseModel>(new PrintJobResponseModel()
+                            callbackUrl.PostJson<ResponseModel>(new PrintJobResponseModel()
                             {
                                 Data = new PrintJob()
                                 {

@@ -340,12 +340,12 @@ namespace System
             int day = (int)date.DayOfWeek;
             // A date landing on a weekend is pushed on to Monday before the remaining days are
             // added.
-            if (day == 0)
+            if (day == (int)DayOfWeek.Sunday)
             {
                 date = date.AddDays(1);
                 day = (int)date.DayOfWeek;
             }
-            else if (day == 6)
+            else if (day == (int)DayOfWeek.Saturday)
             {
                 date = date.AddDays(2);
                 day = (int)date.DayOfWeek;
@@ -356,7 +356,7 @@ namespace System
                 date = date.AddDays(days);
                 // If the remainder passes Friday (day 5), the weekend is skipped; for example
                 // Thursday (4) plus 2 days gives Monday.
-                if (day + days > 5)
+                if (day + days > (int)DayOfWeek.Friday)
                 {
                     date = date.AddDays(2);
                 }

@@ -44,14 +44,14 @@ public static partial class UriHttpClientExtension
 
 
 	/// <summary>
-	/// An unknown scheme yields the value -1 cast to HttpProtocols, never null. So the ?? fallbacks
-	/// in RewriteTo never apply.
+	/// An unknown scheme yields HttpProtocols.Unknown, never null. So the ?? fallbacks in RewriteTo
+	/// never apply.
 	/// </summary>
 	public static Nullable<HttpProtocols> GetProtocol(string scheme)
 	{
 		var h = protocols.FirstOrNull((k) => string.Equals(k.Key, scheme, StringComparison.InvariantCultureIgnoreCase));
 
-		return h.HasValue ? h.Value.Value : (HttpProtocols)(-1);
+		return h.HasValue ? h.Value.Value : HttpProtocols.Unknown;
 	}
 
 	public static string GetSchemaDomain(this Uri uri)

@@ -15,8 +15,7 @@ public static partial class UriHttpClientExtension
 		var port = uri.Port;
 		var protocol = GetProtocol(uri.Scheme);
 
-		// Unknown schemes never match here, since GetProtocol returns -1 and not Unknown. The port
-		// is then rewritten by the comparison below.
+		// An unknown scheme, for which GetProtocol gives Unknown, keeps its port as it is.
 		if(protocol == HttpProtocols.Unknown)
 		{
 			return uri;

@@ -246,14 +246,14 @@ namespace QuaraNo.Common
                             {
                                 // Empty text gives null for a nullable date, otherwise
                                 // DateTime.MinValue (1 January of year 1).
-                                return isNullable ? null : new DateTime(1, 1, 1);
+                                return isNullable ? null : DateTime.MinValue;
                             }
                             if (isNullable)
                             {
                                 return DateFunctions.ParseDateTime(strValue, culture);
                             }
                             var val = DateFunctions.ParseDateTime(strValue, culture);
-                            return val.HasValue ? val.GetValueOrDefault() : new DateTime(1, 1, 1);
+                            return val.HasValue ? val.GetValueOrDefault() : DateTime.MinValue;
                         }
 
                         return Convert.ChangeType(originalValue, rtype, culture);
